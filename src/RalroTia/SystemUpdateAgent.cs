@@ -3798,7 +3798,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
         /// <summary>
         /// Intermediate Responses when Search or Download and Install are in progress
         /// </summary>
-        public void SendSystemUpdateStatusResponse(PROGRESS_TYPE progresstype, string Percentage, SearchProgressResponse searchprogress, DownloadProgressResponse downloadprogress, InstallProgressResponse installprogress)
+        public void SendSystemUpdateStatusResponse(PROGRESS_TYPE progresstype, string Percentage, SearchProgressResponse searchprogress = null, DownloadProgressResponse downloadprogress = null, InstallProgressResponse installprogress = null)
         {
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-using Common.File;
 
 namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 {

@@ -88,7 +88,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
       public MessageHandlerWnd()
       {
-        CreateHandle(new CreateParams());
+        CreateHandle(new CreateParams { Caption = string.Empty });
       }
 
       ~MessageHandlerWnd()

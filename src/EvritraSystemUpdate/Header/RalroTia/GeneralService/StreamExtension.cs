@@ -28,7 +28,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                     throw new TimeoutException();
                 }
             }
-            return 0;
+            return stream.CanRead ? await stream.ReadAsync(buffer, offset, count, token) : 0;
         }
     }
 }

@@ -3,10 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Evritra.Modern.Utilities.Services.Logging;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.Properties;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.AppData;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.Managers.ComponentManager;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.Managers.EventsManager;
 
 namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
 {

@@ -2,11 +2,6 @@ using System;
 using System.Threading.Tasks;
 
 using Evritra.Modern.ImController.ImClient.Models;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.Properties;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.AppData;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.Managers.ComponentManager;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.Managers.EventsManager;
-using Evritra.Modern.Plugins.SystemUpdatePlugin.Common.Logging;
 
 namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
 {

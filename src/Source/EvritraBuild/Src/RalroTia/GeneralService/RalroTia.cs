@@ -1267,7 +1267,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         private void DownloadApplicationCatalogFile(CancellationToken token, ref DownloadAndInstallAppComponentResponse response)
         {
             string appListXML = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "ImController", "SystemPluginData", "RalroTia", "GeneralDownload", "ApplicationList.xml");
-            string url = "https://filedownload.example/enm/lsu/apps/ApplicationList.xml";
+            string url = (Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + Constants.RegistryPath, "LSUServer", null) as string ?? Constants.LSUServer) + Constants.ApplicationRepositoryFolder + Constants.CatalogFileOnServer;
 
             Uri dlUri = new Uri(url);
             DownloadManager dMgr = new DownloadManager();
