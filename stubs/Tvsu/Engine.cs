@@ -345,15 +345,19 @@ namespace Tvsu.Sdk
         private const string FileName = "UpdateRecords.xml";
         private static readonly object Sync = new object();
 
+        /// <summary>The records in that state; each update's coreqs are resolved among the recorded updates.</summary>
         internal static Update[] ByStatus(UpdateStatus status)
         {
-            return Read().Elements("Record").Where(r => StatusOf(r) == status).Select(r =>
+            XElement[] records = Read().Elements("Record").ToArray();
+            List<Update> updates = records.Select(r => SessionStore.FromElement<Update>(r.Element("Update"))).ToList();
+            for (int i = 0; i < records.Length; i++)
             {
-                Update update = SessionStore.FromElement<Update>(r.Element("Update"));
-                update.Status = status;
-                update.InstallDate = (long)r.Attribute("InstallDate");
-                return update;
-            }).ToArray();
+                updates[i].Status = StatusOf(records[i]);
+                updates[i].InstallDate = (long)records[i].Attribute("InstallDate");
+                updates[i].LoadUpdateDetector(updates);
+            }
+
+            return updates.Where(u => u.Status == status).ToArray();
         }
 
         internal static bool IsInstalled(string id, string version)

@@ -541,7 +541,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                 }
 
                 // If Evritra trusted, Verify the checksum, otherwise, verify checksum only when Evritra allows the file.
-
+                isUnderLSUFolder = false;
                 if (ValidationTool.GetTrustStatus(installerPath, ref isTrusted))
                 {
                     isUnderLSUFolder = ValidationTool.VerifyCheckSum(info, installerPath, true);
