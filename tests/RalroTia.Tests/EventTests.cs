@@ -35,30 +35,20 @@ namespace RalroTia.Tests
         private static DownloadAndInstallResponse DownloadAndInstall(PluginHost host, string progressType, Action atProgress, params string[] ids)
         {
             host.Request("Get-AvailableUpdates", Serializer.Serialize(new UpdateInformationRequest { Language = "en" }));
-            var request = new ContractRequest
-            {
-                Contract = "SystemUpdate",
-                Command = new ContractCommandRequest
-                {
-                    Name = "Do-DownloadAndInstallUpdates",
-                    Parameter = Serializer.Serialize(new DownloadAndInstallRequest { UpdateItem = ids.Select(id => new Item { PackageID = id, action = "DownloadAndInstall" }).ToArray() })
-                }
-            };
+            string parameter = Serializer.Serialize(new DownloadAndInstallRequest { UpdateItem = ids.Select(id => new Item { PackageID = id, action = "DownloadAndInstall" }).ToArray() });
             bool reached = false;
-            Task<string> run = Task.Run(() => host.Plugin.HandleAppRequest(Serializer.Serialize(request), intermediate =>
+            Task<BrokerResponseTask> run = Task.Run(() => host.Request("Do-DownloadAndInstallUpdates", parameter, progress =>
             {
-                if (!reached && Serializer.Deserialize<BrokerResponseTask>(intermediate).ContractResponse.Response.DataType == progressType)
+                if (!reached && progress.ContractResponse.Response.DataType == progressType)
                 {
                     reached = true;
                     atProgress();
                 }
-
-                return true;
-            }, new ManualResetEvent(false)));
+            }));
 
             Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the download and install did not end");
             Assert.True(reached);
-            return Serializer.Deserialize<DownloadAndInstallResponse>(Serializer.Deserialize<BrokerResponseTask>(run.Result).ContractResponse.Response.Data);
+            return Serializer.Deserialize<DownloadAndInstallResponse>(run.Result.ContractResponse.Response.Data);
         }
 
         /// <summary>The machine suspends during the download (held by a pause), as a task list left pending.</summary>

@@ -55,7 +55,8 @@ namespace RalroTia.Tests
             Plugin = new PluginEntry();
         }
 
-        public BrokerResponseTask Request(string command, string parameterXml = "")
+        /// <summary>Sends a request; each intermediate response is kept in Intermediate and handed to progress as it comes.</summary>
+        public BrokerResponseTask Request(string command, string parameterXml = "", Action<BrokerResponseTask> progress = null)
         {
             var request = new ContractRequest
             {
@@ -64,7 +65,9 @@ namespace RalroTia.Tests
             };
             string response = Plugin.HandleAppRequest(Serializer.Serialize(request), intermediate =>
             {
-                Intermediate.Add(Serializer.Deserialize<BrokerResponseTask>(intermediate));
+                var task = Serializer.Deserialize<BrokerResponseTask>(intermediate);
+                Intermediate.Add(task);
+                progress?.Invoke(task);
                 return true;
             }, new ManualResetEvent(false));
             return Serializer.Deserialize<BrokerResponseTask>(response);

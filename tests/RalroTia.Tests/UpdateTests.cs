@@ -27,20 +27,6 @@ namespace RalroTia.Tests
             return Serializer.Deserialize<T>(task.ContractResponse.Response.Data);
         }
 
-        /// <summary>A request whose progress responses are handed to <paramref name="progress"/> as they come.</summary>
-        private static BrokerResponseTask Send(PluginHost host, string command, string parameterXml, Action<BrokerResponseTask> progress)
-        {
-            var request = new ContractRequest { Contract = "SystemUpdate", Command = new ContractCommandRequest { Name = command, Parameter = parameterXml } };
-            string response = host.Plugin.HandleAppRequest(Serializer.Serialize(request), intermediate =>
-            {
-                var task = Serializer.Deserialize<BrokerResponseTask>(intermediate);
-                host.Intermediate.Add(task);
-                progress(task);
-                return true;
-            }, new ManualResetEvent(false));
-            return Serializer.Deserialize<BrokerResponseTask>(response);
-        }
-
         private static string SearchRequest()
         {
             return Serializer.Serialize(new UpdateInformationRequest { Language = "en" });
@@ -213,7 +199,7 @@ namespace RalroTia.Tests
             var idle = new[] { "CancelSearch", "PauseDownload", "ResumeDownload", "CancelDownload", "InstallCancel", "CloseUI" }.Select(t => Control(host, t)).ToArray();
 
             var duringSearch = new List<string>();
-            var search = Data<UpdateInformationResponse>(Send(host, "Get-AvailableUpdates", SearchRequest(), p =>
+            var search = Data<UpdateInformationResponse>(host.Request("Get-AvailableUpdates", SearchRequest(), p =>
             {
                 if (duringSearch.Count == 0)
                 {
@@ -222,7 +208,7 @@ namespace RalroTia.Tests
             }));
             Search(host);
             var duringDownload = new List<string>();
-            var run = Data<DownloadAndInstallResponse>(Send(host, "Do-DownloadAndInstallUpdates", InstallRequest(All), p =>
+            var run = Data<DownloadAndInstallResponse>(host.Request("Do-DownloadAndInstallUpdates", InstallRequest(All), p =>
             {
                 if (duringDownload.Count == 0 && p.ContractResponse.Response.DataType == "DownloadProgressResponse")
                 {
@@ -243,7 +229,7 @@ namespace RalroTia.Tests
             var host = Start();
             Search(host);
             string cancel = null;
-            Send(host, "Do-DownloadAndInstallUpdates", InstallRequest(All), p => cancel = cancel ?? Control(host, "InstallCancel"));
+            host.Request("Do-DownloadAndInstallUpdates", InstallRequest(All), p => cancel = cancel ?? Control(host, "InstallCancel"));
 
             host.Reload();
             host.Intermediate.Clear();
