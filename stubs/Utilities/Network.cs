@@ -13,10 +13,20 @@ namespace Evritra.Modern.Utilities.Services.Wrappers.Network
 
     public class NetworkAgent
     {
+        private static event NetworkAvailabilityChangedEventHandler Changed;
+
+        // Subscribed once for the process: Mono closes and reopens its netlink socket as the last handler of
+        // NetworkChange leaves and the next comes, and a read still pending on the closed socket takes the data
+        // of the socket that reuses its number (a download then fails) or ends the process.
+        static NetworkAgent()
+        {
+            NetworkChange.NetworkAvailabilityChanged += (sender, e) => Changed?.Invoke(sender, e);
+        }
+
         public event NetworkAvailabilityChangedEventHandler NetworkChanged
         {
-            add { NetworkChange.NetworkAvailabilityChanged += value; }
-            remove { NetworkChange.NetworkAvailabilityChanged -= value; }
+            add { Changed += value; }
+            remove { Changed -= value; }
         }
 
         public NetworkConnectivity GetNetworkConnectivity()

@@ -188,10 +188,12 @@ namespace RalroTia.Tests
 
             Assert.Equal(DoDownloadAndInstallResultStatus.InstallToolCallSucceeded, response.ResultStatus);
             Assert.Equal(0, response.ExitCode);
-            var stages = host.Intermediate.Select(task => Serializer.Deserialize<DownloadAndInstallAppComponentResponse>(
+            var stages = host.Intermediate.ToArray().Select(task => Serializer.Deserialize<DownloadAndInstallAppComponentResponse>(
                 task.ContractResponse.Response.Data).CurrentStatus).Distinct().ToArray();
-            Assert.Equal(new[] { ProgressStatus.GETTING_APP, ProgressStatus.Downloading, ProgressStatus.Downloaded,
-                ProgressStatus.Installing, ProgressStatus.Installed }, stages);
+            // Downloading comes through a Progress<double>, which reports on the thread pool: it may follow a later stage.
+            Assert.Contains(ProgressStatus.Downloading, stages);
+            Assert.Equal(new[] { ProgressStatus.GETTING_APP, ProgressStatus.Downloaded, ProgressStatus.Installing, ProgressStatus.Installed },
+                stages.Where(stage => stage != ProgressStatus.Downloading).ToArray());
             Assert.True(File.Exists(server.Installed("InstallApp")));
             Assert.False(File.Exists(Installer("InstallApp")));
         }

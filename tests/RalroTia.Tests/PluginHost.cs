@@ -66,7 +66,11 @@ namespace RalroTia.Tests
             string response = Plugin.HandleAppRequest(Serializer.Serialize(request), intermediate =>
             {
                 var task = Serializer.Deserialize<BrokerResponseTask>(intermediate);
-                Intermediate.Add(task);
+                lock (Intermediate)
+                {
+                    Intermediate.Add(task);
+                }
+
                 progress?.Invoke(task);
                 return true;
             }, new ManualResetEvent(false));
