@@ -3,15 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using Evritra.Modern.Plugins.SystemUpdatePlugin.DataTypes;
+using Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService;
 using Evritra.Modern.Utilities.Services;
 using Xunit;
 
@@ -38,7 +41,7 @@ namespace RalroTia.Tests
     /// </summary>
     public sealed class AppServer : IDisposable
     {
-        private static readonly string[] Apps = { "InstallApp", "StatusApp", "LaunchApp", "MoveApp", "CachedApp", "AlteredApp" };
+        private static readonly string[] Apps = { "InstallApp", "StatusApp", "LaunchApp", "MoveApp", "CachedApp", "AlteredApp", "FailApp" };
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
 
@@ -73,6 +76,13 @@ namespace RalroTia.Tests
                         new XElement("Result", new XElement("ReturnCode", new XElement("Value", 0), new XElement("Type", "Success")))),
                     new XElement("DetectInstall", new XElement("File", Installed(id))),
                     new XElement("LaunchPath", id + ":launch"));
+                if (id == "FailApp")
+                {
+                    // Nothing tells how to run its installer or how to see it installed.
+                    description.Element("Install").Remove();
+                    description.Element("DetectInstall").Remove();
+                }
+
                 files[$"/apps/{id}/{id}.xml"] = Signed(description, signer);
                 files[$"/apps/{id}/setup.exe"] = id == "AlteredApp" ? Altered(installer) : installer;
             }
@@ -196,6 +206,22 @@ namespace RalroTia.Tests
                 stages.Where(stage => stage != ProgressStatus.Downloading).ToArray());
             Assert.True(File.Exists(server.Installed("InstallApp")));
             Assert.False(File.Exists(Installer("InstallApp")));
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
+        }
+
+        [Fact]
+        public void InstallThatCannotRunIsAnsweredAsAFailure()
+        {
+            var host = NewHost();
+
+            var both = Do(host, "FailApp", ActionType.DownloadAndInstallApplication);
+            Do(host, "FailApp", ActionType.DownloadApplication);
+            var only = Do(host, "FailApp", ActionType.InstallApplicationOnly);
+
+            Assert.Equal(DoDownloadAndInstallResultStatus.InstallFailedExitCodeNotSuccess, both.ResultStatus);
+            Assert.NotEqual(0, both.ExitCode);
+            Assert.Equal(DoDownloadAndInstallResultStatus.InstallFailedExitCodeNotSuccess, only.ResultStatus);
+            Assert.NotEqual(0, only.ExitCode);
         }
 
         [Fact]
@@ -206,11 +232,17 @@ namespace RalroTia.Tests
             var before = Do(host, "StatusApp", ActionType.GetCurrentStatus);
             Do(host, "StatusApp", ActionType.DownloadAndInstallApplication);
             var after = Do(host, "StatusApp", ActionType.GetCurrentStatus);
+            string cached = Path.Combine(GeneralDownload, "StatusApp", "StatusApp.xml");
+            File.WriteAllText(cached, File.ReadAllText(cached).Replace("StatusApp:launch", "Tampered:launch"));
+            server.Down = true;
+            var tampered = Do(host, "StatusApp", ActionType.GetCurrentStatus);
 
             Assert.Equal(DoDownloadAndInstallResultStatus.Success, before.ResultStatus);
             Assert.Equal(-1, before.ExitCode);
             Assert.Equal(DoDownloadAndInstallResultStatus.InstallVerifiedSuccess, after.ResultStatus);
             Assert.Equal(0, after.ExitCode);
+            Assert.Equal(DoDownloadAndInstallResultStatus.AppDescDownloadFailed, tampered.ResultStatus);
+            Assert.Null(tampered.LaunchPath);
         }
 
         [Fact]
@@ -232,8 +264,14 @@ namespace RalroTia.Tests
         public void DownloadWithMoveToMovesTheInstallerThere()
         {
             var host = NewHost();
-            string moveTo = Path.Combine(server.Folder, "moved", "setup.exe");
+            string outside = Path.Combine(server.Folder, "moved", "setup.exe");
+            string moveTo = Path.Combine(GeneralDownload, "moved", "setup.exe");
 
+            var refused = Do(host, "MoveApp", ActionType.DownloadApplication, outside);
+            Assert.Equal(DoDownloadAndInstallResultStatus.BadUserRequest, refused.ResultStatus);
+            Assert.False(File.Exists(outside));
+            // A partial download left behind, which the server (ignoring its range) sends again whole.
+            File.WriteAllBytes(Path.ChangeExtension(Installer("MoveApp"), ".tempdownload"), new byte[100]);
             var response = Do(host, "MoveApp", ActionType.DownloadApplication, moveTo);
 
             Assert.Equal(DoDownloadAndInstallResultStatus.DownloadSucceeded, response.ResultStatus);
@@ -263,6 +301,95 @@ namespace RalroTia.Tests
             Assert.Equal(DoDownloadAndInstallResultStatus.InstallToolCallSucceeded, installed.ResultStatus);
             Assert.Equal(0, installed.ExitCode);
             Assert.True(File.Exists(server.Installed("CachedApp")));
+        }
+
+        [Fact]
+        public async Task ReadOfANetworkStreamWaitsForItsData()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (TcpClient peer = await listener.AcceptTcpClientAsync())
+                {
+                    peer.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
+
+                    // A NetworkStream's ReadTimeout is infinite (-1).
+                    Assert.Equal(3, await client.GetStream().ReadAsyncWithTimeout(new byte[8], 0, 8, CancellationToken.None));
+                }
+            }
+
+            listener.Stop();
+        }
+
+        [Fact]
+        public async Task RequestThatTimesOutIsSentAgainWithItsOwnTimeout()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task serve = Task.Run(async () =>
+            {
+                using (TcpClient unanswered = await listener.AcceptTcpClientAsync())
+                using (TcpClient answered = await listener.AcceptTcpClientAsync())
+                {
+                    NetworkStream stream = answered.GetStream();
+                    await stream.ReadAsync(new byte[4096], 0, 4096);
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    await stream.WriteAsync(reply, 0, reply.Length);
+                }
+            });
+
+            var handler = new TimeoutHandler(new HttpClientHandler(), 3, 0) { DefaultTimeout = TimeSpan.FromSeconds(1) };
+            using (var client = new HttpClient(handler))
+            {
+                var response = await client.GetAsync($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            }
+
+            await serve;
+            listener.Stop();
+        }
+
+        [Fact]
+        public void CallerThatCancelsLeavesTheSharedDownloadToTheOthers()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            byte[] body = Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray();
+            var rest = new ManualResetEventSlim();
+            Task serve = Task.Run(async () =>
+            {
+                // One connection: the first half of the body, the rest once released.
+                using (TcpClient peer = await listener.AcceptTcpClientAsync())
+                {
+                    NetworkStream stream = peer.GetStream();
+                    await stream.ReadAsync(new byte[4096], 0, 4096);
+                    byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+                    await stream.WriteAsync(head, 0, head.Length);
+                    await stream.WriteAsync(body, 0, body.Length / 2);
+                    rest.Wait(10000);
+                    await stream.WriteAsync(body, body.Length / 2, body.Length - body.Length / 2);
+                }
+            });
+            string url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/shared.bin";
+            string file = Path.Combine(Path.GetTempPath(), "RalroTia-shared-" + Guid.NewGuid().ToString("N") + ".bin");
+            var cancel = new CancellationTokenSource();
+
+            Task<bool> first = Task.Run(() => new DownloadManager().DownloadFileParallel(url, file, null, cancel.Token));
+            Thread.Sleep(500);
+            Task<bool> second = Task.Run(() => new DownloadManager().DownloadFileParallel(url, file, null, CancellationToken.None));
+            Thread.Sleep(500);
+            cancel.Cancel();
+            bool firstResult = first.Result;
+            rest.Set();
+
+            Assert.False(firstResult);
+            Assert.True(second.Result);
+            Assert.Equal(body, File.ReadAllBytes(file));
+            File.Delete(file);
+            serve.Wait(10000);
+            listener.Stop();
         }
 
         /// <summary>Each error is answered by its status; none leaves an installer or installs anything.</summary>

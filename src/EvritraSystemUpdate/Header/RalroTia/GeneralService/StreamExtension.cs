@@ -14,10 +14,10 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             if (stream.CanRead && stream.CanTimeout)
             {
 
-                var timeout = DefaultTimeout;
+                var timeout = DefaultTimeout * 1000;//Milliseconds, as ReadTimeout; a ReadTimeout of -1 is infinite.
 
                 var readTask = stream.ReadAsync(buffer, offset, count,token);
-                var timeoutTask = Task.Delay((timeout<stream.ReadTimeout?timeout:stream.ReadTimeout)*1000);
+                var timeoutTask = Task.Delay(stream.ReadTimeout > 0 && stream.ReadTimeout < timeout ? stream.ReadTimeout : timeout);
 
                 if (await Task.WhenAny(readTask, timeoutTask) == readTask)
                 {

@@ -24,9 +24,9 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var nRetry = 0;
-            using (var cancellationTokenSource = GetCancellationTokenSource(request, cancellationToken))
+            while (true)
             {
-                while (true)
+                using (var cancellationTokenSource = GetCancellationTokenSource(request, cancellationToken))//a new timeout for each attempt
                 {
 
                     try

@@ -19,7 +19,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
     {
         public bool DownloadFileParallel(string url, string fileName, IProgress<double> progress, CancellationToken token)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             var isCompleted = false;
             var downloadTask = new DownloadTask(url, fileName);
             var downloadTaskProgress = DownloadTaskProgressManager.GetInstance();
@@ -30,13 +30,11 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             }
 
             agent.NetworkChanged += downloadTask.Agent_NetworkChanged;
+            var _event = new AutoResetEvent(false);
+            var registration = token.Register(() => { _event.Set(); });
             try
             {
-                var _event = new AutoResetEvent(false);
-                token.Register(() => { _event.Set(); });
-
-                downloadTaskProgress.Add(downloadTask, progress, token, _event);
-                downloadTask = downloadTaskProgress.GetDownloadTask(downloadTask);
+                downloadTask = downloadTaskProgress.Add(downloadTask, progress, token, _event);
                 _event.WaitOne();
 
                 isCompleted = downloadTask.IsCompleted;
@@ -51,13 +49,18 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                 agent.NetworkChanged -= downloadTask.Agent_NetworkChanged;
                 lock (downloadTask.ThisLock)
                 {
-                    if (downloadTask.ProgressChanged != null)
+                    // Leaves the shared task: the other callers keep waiting for it and keep its progress.
+                    downloadTask.SignalEvents.Remove(_event);
+                    downloadTask.ProgressProvider.Remove(progress);
+                    if (downloadTask.ProgressChanged != null && downloadTask.SignalEvents.Count == 0)
                     {
                         downloadTask.ProgressChanged -= ReportProgressAsync;
                     }
                 }
 
                 downloadTaskProgress.Remove(downloadTask);
+                registration.Dispose();
+                _event.Dispose();
             }
 
             Logger.Log(isCompleted ? Logger.LogSeverity.Info : Logger.LogSeverity.Warning,
@@ -66,9 +69,12 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         }
         private static void ReportProgressAsync(DownloadTask task, double value)
         {
-            foreach (var p in task.ProgressProvider)
+            lock (task.ThisLock)
             {
-                p?.Report(value);
+                foreach (var p in task.ProgressProvider)
+                {
+                    p?.Report(value);
+                }
             }
         }
 
@@ -199,6 +205,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             var tempFileName = Path.ChangeExtension(fileName, ".tempdownload");
             while (true)
             {
+                var retry = false;
                 try
                 {
 
@@ -230,7 +237,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         {
                             throw new Exception(string.Format("The request returned with HTTP status code {0}", response.StatusCode));
                         }
-                        if (File.Exists(tempFileName))
+                        if (File.Exists(tempFileName) && response.StatusCode == HttpStatusCode.PartialContent)
                         {
                             isDownloaded = await DownloadToExistedFile(task, tempFileName, response, bytesRead, token);
 
@@ -261,6 +268,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         if (nRetry++ < MAX_RETRIES)
                         {
                             Logger.Log(Logger.LogSeverity.Info, string.Format("Downloading {0} time out. Retry {1} times", Path.GetFileName(fileName), nRetry));
+                            retry = true;
                             continue;
                         }
 
@@ -284,7 +292,18 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                 }
                 finally
                 {
-                    task.SignalEvents.ForEach(x => { x.Set(); });
+                    // Unless it is retried, the download has ended: a later call starts a new one, and every caller waiting for it is woken.
+                    if (!retry)
+                    {
+                        lock (thisLock)
+                        {
+                            DownloadingTasks.RemoveAll(x => ReferenceEquals(x, task));
+                            lock (task.ThisLock)
+                            {
+                                task.SignalEvents.ForEach(x => { x.Set(); });
+                            }
+                        }
+                    }
                 }
             }
 
@@ -323,8 +342,8 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                                 if (totalRead >= total)
                                 {
                                     isDownloaded = true;
+                                    task.IsCompleted = true;
                                 }
-                                task.IsCompleted = true;
                             }
                             else
                             {
@@ -397,8 +416,8 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                                 if (totalRead >= total)
                                 {
                                     isDownloaded = true;
+                                    task.IsCompleted = true;
                                 }
-                                task.IsCompleted = true;
                             }
                             else
                             {
@@ -438,7 +457,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             return isDownloaded;
 
         }
-        public void Add(DownloadTask task, IProgress<double> progress, CancellationToken token, AutoResetEvent _event)
+        public DownloadTask Add(DownloadTask task, IProgress<double> progress, CancellationToken token, AutoResetEvent _event)
         {
             lock (thisLock)
             {
@@ -452,13 +471,15 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         DownloadingTasks.Add(task);
 
                     }
+                    // Cancelled for all only when no other caller waits for it; else the last to leave cancels it (Remove).
                     task.CancellationToken
-                        .Register(() => { task.CancellationTokenSource.Cancel(); });
+                        .Register(() => { if (task.SignalEvents.Count <= 1) task.CancellationTokenSource.Cancel(); });
 
                     DownloadFileAsync(task.Url, task.FileName, task.CancellationTokenSource.Token);
                     Logger.Log(Logger.LogSeverity.Info,
                         string.Format("Added DownloadTask: {0} - {1}.\r\nDownloadTask remained:{2}", task.FileName,
                             task.Url, DownloadingTasks.Count));
+                    return task;
                 }
                 else
                 {
@@ -469,6 +490,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         existTask.SignalEvents.Add(_event);
 
                     }
+                    return existTask;
                 }
             }
         }
@@ -477,9 +499,14 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         {
             lock (thisLock)
             {
+                if (task.SignalEvents.Count > 0)
+                {
+                    return; // other callers still wait for it
+                }
+                task.CancellationTokenSource.Cancel();
                 task.ProgressChanged = null;
                 task.SignalEvents.ForEach(x => { x.Set(); });
-                if (DownloadingTasks.Remove(task))
+                if (DownloadingTasks.RemoveAll(x => ReferenceEquals(x, task)) > 0)
                 {
                     Logger.Log(Logger.LogSeverity.Info,
                         string.Format("Removed DownloadTask: {0} - {1}\r\nDownloadTask remained:{2}", task.FileName,

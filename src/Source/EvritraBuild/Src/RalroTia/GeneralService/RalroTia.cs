@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -27,7 +28,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         private static AutoResetEvent InstallResetEvent = new AutoResetEvent(true);
 
         #region Published Methods
-        private static Dictionary<string, ContractAgent.ApplicationStatus> appStatusDict = new Dictionary<string, ContractAgent.ApplicationStatus>();
+        private static ConcurrentDictionary<string, ContractAgent.ApplicationStatus> appStatusDict = new ConcurrentDictionary<string, ContractAgent.ApplicationStatus>();
 
         internal class ApplicationStatus
         {
@@ -227,6 +228,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             catch (Exception)
             {
                 Logger.Log(Logger.LogSeverity.Error, $"Error handling the {request.Action}");
+                response.ResultStatus = DoDownloadAndInstallResultStatus.UnexpectedFailure;
                 response.Comment = $"Error handling the {request.Action}";
             }
 
@@ -486,7 +488,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         ReportProgress(request, ProgressStatus.Installed, 0, intermediateResponseFunction);
 
                         //Set installation success or failed
-                        response.ResultStatus = info.Install?.Result?.Exists(x => x.Value == rc) != false
+                        response.ResultStatus = rc == 0 || info.Install?.Result?.Exists(x => x.Value == rc && x.Type == ReturnCodeType.Success) == true
                             ? DoDownloadAndInstallResultStatus.InstallToolCallSucceeded : DoDownloadAndInstallResultStatus.InstallFailedExitCodeNotSuccess;
                     }
                     else
@@ -598,7 +600,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                     response.ExitCode = rc;
 
                     //Set installation success or failed
-                    response.ResultStatus = info.Install?.Result?.Exists(x => x.Value == rc) != false
+                    response.ResultStatus = rc == 0 || info.Install?.Result?.Exists(x => x.Value == rc && x.Type == ReturnCodeType.Success) == true
                         ? DoDownloadAndInstallResultStatus.InstallToolCallSucceeded : DoDownloadAndInstallResultStatus.InstallFailedExitCodeNotSuccess;
                 }
                 else
@@ -723,6 +725,15 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
 
             if (!string.IsNullOrEmpty(request.MoveTo))
             {
+                string downloadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "ImController", "SystemPluginData", "RalroTia", "GeneralDownload");
+                if (!Path.GetFullPath(request.MoveTo).ToLower().StartsWith(downloadPath.ToLower() + Path.DirectorySeparatorChar))
+                {
+                    response.ResultStatus = DoDownloadAndInstallResultStatus.BadUserRequest;
+                    response.Comment = $"{request.MoveTo} is not under {downloadPath}.";
+                    Logger.Log(Logger.LogSeverity.Warning, $"{request.MoveTo} is not under {downloadPath}.");
+                    return;
+                }
+
                 string moveToFilePath = Path.GetDirectoryName(request.MoveTo);
                 if (!Directory.Exists(moveToFilePath))
                 {
@@ -857,6 +868,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                     }
                 }
                 xmlDescription = DownloadApplicationDescription(request.AppID, null, linkedCts.Token, ref response);
+                linkedCts.Dispose();
 
 
                 if (string.IsNullOrEmpty(xmlDescription))
@@ -870,7 +882,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         Logger.Log(Logger.LogSeverity.Warning, $"Downloading {request.AppID}.xml failed. Try using local cache.");
                     }
 
-                    if (File.Exists(xmlFilePath))
+                    if (File.Exists(xmlFilePath) && new XMLFileValidator().GetTrustStatus(xmlFilePath) == TrustStatus.Success)
                     {
                         xmlDescription = File.ReadAllText(xmlFilePath, Encoding.UTF8);
                     }
@@ -1031,6 +1043,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         File.Delete(fileName);
                         isFileDownloaded = false;
                         response.ResultStatus = DoDownloadAndInstallResultStatus.ErrorFileValidation;
+                        return isFileDownloaded;
                     }
 
                     Logger.Log(Logger.LogSeverity.Debug, $"Installer downloaded: {fileName}");
@@ -1084,6 +1097,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                 if (rk != null)
                 {
                     var stateStr = rk.GetValue(appID)?.ToString();
+                    rk.Close();
                     if (!Enum.TryParse(stateStr, out state))
                     {
                         state = GenericDownloadAndInstallStatus.Idle;
@@ -1135,6 +1149,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                     {
                         appKey.DeleteValue(appID);
                     }
+                    appKey.Close();
                 }
                 else
                 {
@@ -1436,7 +1451,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             if (IsMSIInstaller(filepath))
             {
                 fileName = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
-                string temp = $"/i {filepath}";
+                string temp = $"/i \"{filepath}\"";
                 arguments = $"{temp} {info.Install.CmdParameter.Content}";
                 Logger.Log(Logger.LogSeverity.Debug, $"Command: {fileName} {arguments}");
                 return Tvsu.Util.ProcessLauncher.LaunchUserProcess(fileName, arguments, null, visible, false);
