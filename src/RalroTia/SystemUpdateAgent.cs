@@ -95,7 +95,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
         }
 
         #region [DLL Imports]
-        [DllImport("user32.dll", EntryPoint = "MessageBox", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("user32.dll", EntryPoint = "MessageBox", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
         public static extern int MessageBox(IntPtr hWnd, String text, String caption, int options);
 
@@ -1068,7 +1068,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                     if (searchResult == ProgressThread.ResultStatus.SucceedInAll)
                     {
                         Update[] availableUpdate = PluginController.Instance.UpdateDetails();
-                        if (availableUpdate == null || availableUpdate.Length == 0) return response;
+                        availableUpdate = availableUpdate ?? new Update[0];
                         updateInfoList = new UpdateInformation[availableUpdate.Length];
                         uint index = 0;
 
@@ -1997,6 +1997,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                         regeditKey.SetValue("start", 0, RegistryValueKind.DWord);
                         retval = true;
                     }
+                    regeditKey.Close();
                 }
             }
             catch (Exception ex)
@@ -2770,6 +2771,10 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             {
                                 normallist.Add(pendingPackageid);
                             } 
+                        }
+                        else
+                        {
+                            normallist.Add(pendingPackageid);
                         }
                     }
                 }
@@ -3573,11 +3578,11 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                 if (IsVantageRunning() || Tools.IsVantage3Running())
                 {
-                    System.Threading.Thread.Sleep(5 * 1000);
+                    await Task.Delay(5 * 1000);
                 }
                 else
                 {
-                    System.Threading.Thread.Sleep(2 * 60 * 1000);
+                    await Task.Delay(2 * 60 * 1000);
                 }
 
                 if (Get_IsInstancesRunning())
@@ -3991,7 +3996,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
         public async Task<SystemUpdateStatusResponse> SystemUpdate_GetStatus(SystemUpdateStatusRequest requestXml, Func<string, bool> intermediateResponseFunction)
         {
-            _callGetStatusCount++;
+            System.Threading.Interlocked.Increment(ref _callGetStatusCount);
             SystemUpdateStatusResponse systemupdatestatusResponse = new SystemUpdateStatusResponse();
 
             try
@@ -4056,8 +4061,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             }
             finally
             {
-                _callGetStatusCount--;
-                if (_callGetStatusCount <= 0)
+                if (System.Threading.Interlocked.Decrement(ref _callGetStatusCount) <= 0)
                 {
                     _callGetStatusCount = 0;
                     _IsReportProgress = false;

@@ -413,6 +413,13 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             catch (Exception ex)
             {
                 logger.Info($"An unknown error occurred in Check for Update!{ex.ToString()}");
+                if (responsePayload.Status != Convert.ToUInt32(Logic.ProgressThread.ResultStatus.ThereAreSameInstancesRunning).ToString())
+                {
+                    // This check's own run failed: it answers the error and lets later checks start.
+                    responsePayload.Status = responsePayload.Status ?? Convert.ToUInt32(Logic.ProgressThread.ResultStatus.UnknownError).ToString();
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.None);
+                    _systemUpdateAgent.Set_IsInstancesRunning(false);
+                }
             }
 
             string responseSerialized = Serializer.Serialize<UpdateInformationResponse>(responsePayload);
@@ -497,6 +504,12 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             catch (Exception ex)
             {
                 logger.Info($"An unknown error occurred in DownloadAndInstallUpdates Time!{ex.ToString()}");
+                if (responsePayload.Status == null)
+                {
+                    // This run failed before it ended: it answers the error and lets later runs start.
+                    responsePayload.Status = Convert.ToUInt32(Logic.ProgressThread.ResultStatus.UnknownError).ToString();
+                    _systemUpdateAgent.Set_IsInstancesRunning(false);
+                }
             }
             string responseSerialized = Serializer.Serialize<DownloadAndInstallResponse>(responsePayload);
 
@@ -578,6 +591,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             catch (Exception ex)
             {
                 logger.Info($"An unknown error occurred in Get_Status!{ex.ToString()}");
+                statusResponse.StatusCode = Convert.ToUInt32(Logic.ProgressThread.ResultStatus.UnknownError).ToString();
             }
 
             string statusResponseSerialized = Serializer.Serialize<SystemUpdateStatusResponse>(statusResponse);

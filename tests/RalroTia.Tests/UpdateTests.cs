@@ -88,6 +88,12 @@ namespace RalroTia.Tests
                 "camera Camera Firmware 2.0 Critical NoReboot audio",
                 "hotkey Hotkey Utility 2.1 Optional RebootRequired "
             }, response.UpdateInfo.Select(u => string.Join(" ", u.PackageID, u.PackageName, u.PackageVersion, u.PackageSeverity, u.PackageRebootType, u.CoreqPackageID)));
+
+            // A search that finds nothing succeeds too, with no update.
+            File.WriteAllText(Path.Combine(Repository.Folder, "Updates.xml"), "<Updates />");
+            var none = Search(host);
+            Assert.Equal("0", none.Status);
+            Assert.Empty(none.UpdateInfo);
         }
 
         [Fact]

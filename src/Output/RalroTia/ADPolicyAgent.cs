@@ -47,6 +47,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             CriticalUpdateEnabled = SystemUpdateEnabled == true ? CriticalUpdateEnabled : false;
             RecommendedUpdateEnabled = SystemUpdateEnabled == true ? RecommendedUpdateEnabled : false;
           }
+          policyKey.Close();
         }
       }
       catch (Exception exception)
@@ -68,6 +69,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
           {
             RepositoryLocation = value.ToString();
           }
+          policyKey.Close();
         }
       }
       catch (Exception exception)

@@ -10,6 +10,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
     private OnSystemResumeDelegate _systemResumeDelegate;
     private MessageHandlerWnd _messageHandlerWindow;
     private bool _messagePumpIsStarted = false;
+    private readonly ApplicationContext _messagePumpContext = new ApplicationContext();
 
     public MessagePumpManager()
     {
@@ -58,7 +59,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
     {
       try
       {
-        Application.ExitThread();
+        _messagePumpContext.ExitThread(); // ends the pump thread's loop, whichever thread calls
       }
       catch (Exception)
       {
@@ -73,7 +74,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
       try
       {
-        Application.Run();
+        Application.Run(_messagePumpContext);
       }
       catch (Exception)
       {
