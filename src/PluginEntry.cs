@@ -21,7 +21,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
         private static bool initialized = false;
 
         private readonly RequestResponder _requestResponder;
-        private readonly GeneralService.RequestResponder _genralRequestResponder = new GeneralService.RequestResponder();
+        private readonly GeneralService.RequestResponder _generalRequestResponder = new GeneralService.RequestResponder();
         private readonly CommandMapper _commandMapper;
         private readonly PluginEntryWrapper _pluginEntryWrapper;
 
@@ -177,7 +177,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             _commandMapper.RegisterRequestCommandHandler(
                 ContractConstants.Get.ContractName,
                 ContractConstants.Get.CommandNameCommonDownloadAndInstall,
-                _genralRequestResponder.DownloadAndInstallApplication
+                _generalRequestResponder.DownloadAndInstallApplication
                 );
         }
 

@@ -531,7 +531,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             //define a rule to reboot the PC.
             if (isContinueToReboot)
             {
-                Task.Factory.StartNew(Cureboot);
+                Task.Factory.StartNew(DelayedReboot);
             }
 
             return result;
@@ -758,7 +758,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
       /// When the pkg is reboot_rac,rebooting should be delayed within 5 minutes 
       /// after its installation has been completed.
       /// </summary>
-      private void Cureboot()
+      private void DelayedReboot()
       {
           System.Timers.Timer rebootTimer = new System.Timers.Timer(1000 * 60 * 5)
           {

@@ -551,7 +551,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             Update upd = installedList.ToList().FirstOrDefault(e => e.Package.Id == updt.Package.Id);
                             if (null == upd)
                             {
-                                bool HasCoreqIsNotCritical = true;
+                                bool AllCoreqsAreCritical = true;
                                 if (updt.Detector != null && updt.Detector.CoreqUpdates != null && updt.Detector.CoreqUpdates.Count() > 0)
                                 {
 
@@ -561,7 +561,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                                         {
                                             if (item.Package.Severity.Type != SeverityType.Critical)
                                             {
-                                                HasCoreqIsNotCritical = false;
+                                                AllCoreqsAreCritical = false;
                                                 break;
                                             }
                                         }
@@ -570,7 +570,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                                 }
 
-                                if ((null == upd) && HasCoreqIsNotCritical)
+                                if ((null == upd) && AllCoreqsAreCritical)
                                 {
                                     countOfCriticalUpdatesPickList++;
                                     UpdateInformation updInfo = new UpdateInformation();
@@ -851,7 +851,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 logger.Info("Get MostRecentUpdateInfo list...");
                 var ScanTimestamp = string.Empty;
                 var LastInstalledTimestamp = string.Empty;
-                var NextSecheduledTimestamp = string.Empty;
+                var NextScheduledTimestamp = string.Empty;
 
                 //MostrecentScantimestamp
                 ScanTimestamp = DateTime.FromBinary(PluginDataBase.Instance.GetCheckUpdateHistoys()).ToString("s");
@@ -863,7 +863,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                     LastInstalledTimestamp = DateTime.FromBinary(totalList.OrderByDescending(e => DateTime.FromBinary(e.InstallDate)).FirstOrDefault().InstallDate).ToString("s");
                 }
 
-                //NextSecheduledTimestamp
+                //NextScheduledTimestamp
                 try
                 {
                     TaskScheduler.IRegisteredTaskCollection allTask = Tool_Schedule.GetAllTasks(_ScheduleTaskPath);
@@ -874,7 +874,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             TaskScheduler.IRegisteredTask task = allTask[i];
                             if (task.Name.Equals(_ScheduleWeeklyTaskName))
                             {
-                                NextSecheduledTimestamp = task.NextRunTime.ToString("s");
+                                NextScheduledTimestamp = task.NextRunTime.ToString("s");
                                 break;
                             }
                         }
@@ -902,7 +902,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                     new MostRecentUpdateItem
                     {
                         name = "NextScheduledScan",
-                        value = NextSecheduledTimestamp
+                        value = NextScheduledTimestamp
                     }
 
 
@@ -1420,9 +1420,9 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 return _isInstanceRunning;
             }
         }
-        private void ScheduleInfoParser(ScheduleItem[] ScheduleleItemList, ref string Frequency, ref string PackageType, ref string DayOfWeek, ref string DayOfMonth, ref string UTCTimeToCheck, ref string SchedulerAbility, ref string RecommendedAutoUpdates, ref string Notify)
+        private void ScheduleInfoParser(ScheduleItem[] ScheduleItemList, ref string Frequency, ref string PackageType, ref string DayOfWeek, ref string DayOfMonth, ref string UTCTimeToCheck, ref string SchedulerAbility, ref string RecommendedAutoUpdates, ref string Notify)
         {
-            foreach (ScheduleItem item in ScheduleleItemList)
+            foreach (ScheduleItem item in ScheduleItemList)
             {
                 switch (item.name)
                 {
@@ -1457,7 +1457,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             }
         }
 
-        private ScheduleItem[] ScheduleItemInfoOfRespone(string Frequency, string PackageType, string DayOfWeek, string DayOfMonth, string UTCTimeToCheck, string SchedulerAbility, string RecommendedAutoUpdates, string Notify)
+        private ScheduleItem[] ScheduleItemInfoOfResponse(string Frequency, string PackageType, string DayOfWeek, string DayOfMonth, string UTCTimeToCheck, string SchedulerAbility, string RecommendedAutoUpdates, string Notify)
         {
             var response = (ScheduleItem[])null;
 
@@ -1516,7 +1516,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             }
             catch (Exception ex)
             {
-                logger.Info(string.Format("Exception while handling ScheduleItemInfoOfRespone :{0}", ex.ToString()));
+                logger.Info(string.Format("Exception while handling ScheduleItemInfoOfResponse :{0}", ex.ToString()));
             }
 
             return response;
@@ -1527,16 +1527,6 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             ScheduleResponse response = new ScheduleResponse();
             response.Status = Result.Failure.ToString();
 
-            string old_Frequency = string.Empty;
-            string old_PackageType = string.Empty;
-            string old_DayOfWeek = string.Empty;
-            string old_DayOfMonth = string.Empty;
-            string old_UTCTimeToCheck = string.Empty;
-            string old_SchedulerAbility = string.Empty;
-            string old_RecommendedAutoUpdate = string.Empty;
-            string old_Notify = string.Empty;
-
-
             string new_Frequency = string.Empty;
             string new_PackageType = string.Empty;
             string new_DayOfWeek = string.Empty;
@@ -1545,27 +1535,37 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             string new_SchedulerAbility = string.Empty;
             string new_RecommendedAutoUpdate = string.Empty;
             string new_Notify = string.Empty;
+
+
+            string old_Frequency = string.Empty;
+            string old_PackageType = string.Empty;
+            string old_DayOfWeek = string.Empty;
+            string old_DayOfMonth = string.Empty;
+            string old_UTCTimeToCheck = string.Empty;
+            string old_SchedulerAbility = string.Empty;
+            string old_RecommendedAutoUpdate = string.Empty;
+            string old_Notify = string.Empty;
             bool needToUpdateFile = false;
 
             try
             {
                 if (requestXml != null)
                 {
-                    ScheduleInfoParser(requestXml.ScheduleleItem, ref old_Frequency, ref old_PackageType, ref old_DayOfWeek, ref old_DayOfMonth, ref old_UTCTimeToCheck, ref old_SchedulerAbility, ref old_RecommendedAutoUpdate, ref old_Notify);
+                    ScheduleInfoParser(requestXml.ScheduleleItem, ref new_Frequency, ref new_PackageType, ref new_DayOfWeek, ref new_DayOfMonth, ref new_UTCTimeToCheck, ref new_SchedulerAbility, ref new_RecommendedAutoUpdate, ref new_Notify);
 
                     if (ADPolicyAgent.RecommendedUpdateEnabled != null)
-                        old_RecommendedAutoUpdate = (bool)ADPolicyAgent.RecommendedUpdateEnabled ? ScheduleSwitch.ON.ToString() : ScheduleSwitch.OFF.ToString();
+                        new_RecommendedAutoUpdate = (bool)ADPolicyAgent.RecommendedUpdateEnabled ? ScheduleSwitch.ON.ToString() : ScheduleSwitch.OFF.ToString();
 
                     if (ADPolicyAgent.CriticalUpdateEnabled != null)
                     {
-                        old_SchedulerAbility = (bool)ADPolicyAgent.CriticalUpdateEnabled ? ScheduleSwitch.ON.ToString() : ScheduleSwitch.OFF.ToString();
+                        new_SchedulerAbility = (bool)ADPolicyAgent.CriticalUpdateEnabled ? ScheduleSwitch.ON.ToString() : ScheduleSwitch.OFF.ToString();
                         if (!(bool)ADPolicyAgent.CriticalUpdateEnabled)
                         {
-                            old_RecommendedAutoUpdate = ScheduleSwitch.OFF.ToString();
+                            new_RecommendedAutoUpdate = ScheduleSwitch.OFF.ToString();
                         }
                     }
 
-                    logger.Info(string.Format("Request ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}, SchedulerAbility {5}, RecommendedAutoUpdates {6}, Notify {7}", old_Frequency, old_PackageType, old_DayOfWeek, old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify));
+                    logger.Info(string.Format("Request ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}, SchedulerAbility {5}, RecommendedAutoUpdates {6}, Notify {7}", new_Frequency, new_PackageType, new_DayOfWeek, new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify));
 
 
                     if (File.Exists(_UpdateScheduleXmlPath))
@@ -1584,58 +1584,58 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             {
                                 SetScheduleRequest scheduleSaveRequest = Serializer.Deserialize<SetScheduleRequest>(XDocument.Load(reader).ToString());
 
-                                ScheduleInfoParser(scheduleSaveRequest.ScheduleleItem, ref new_Frequency, ref new_PackageType, ref new_DayOfWeek, ref new_DayOfMonth, ref new_UTCTimeToCheck, ref new_SchedulerAbility, ref new_RecommendedAutoUpdate, ref new_Notify);
+                                ScheduleInfoParser(scheduleSaveRequest.ScheduleleItem, ref old_Frequency, ref old_PackageType, ref old_DayOfWeek, ref old_DayOfMonth, ref old_UTCTimeToCheck, ref old_SchedulerAbility, ref old_RecommendedAutoUpdate, ref old_Notify);
                             }
                         }
                     }
 
-                    logger.Info(string.Format("UpdateSchedule.xml ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}, SchedulerAbility {5}, RecommendedAutoUpdates{6}, Notify {7}", new_Frequency, new_PackageType, new_DayOfWeek, new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify));
+                    logger.Info(string.Format("UpdateSchedule.xml ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}, SchedulerAbility {5}, RecommendedAutoUpdates{6}, Notify {7}", old_Frequency, old_PackageType, old_DayOfWeek, old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify));
 
 
 
                     Random r2 = new Random();
-                    old_Frequency = ScheduleFrequency.Weekly.ToString();
+                    new_Frequency = ScheduleFrequency.Weekly.ToString();
                     bool needToCreateTask = false;
-                    if (string.Empty == old_PackageType)
+                    if (string.Empty == new_PackageType)
                     {
                         string packagetype = string.Empty;
-                        if (string.Empty == new_PackageType)
+                        if (string.Empty == old_PackageType)
                         {
                             packagetype = SchedulePackageType.Critical.ToString();
                         }
                         else
                         {
-                            packagetype = new_PackageType;
+                            packagetype = old_PackageType;
                         }
 
-                        old_PackageType = packagetype;
+                        new_PackageType = packagetype;
                     }
 
-                    if (old_Frequency.Equals(ScheduleFrequency.Monthly.ToString()))
+                    if (new_Frequency.Equals(ScheduleFrequency.Monthly.ToString()))
                     {
-                        if (string.Empty == old_DayOfMonth)
+                        if (string.Empty == new_DayOfMonth)
                         {
                             string dayofmonth = string.Empty;
-                            if (string.Empty == new_DayOfMonth)
+                            if (string.Empty == old_DayOfMonth)
                             {
                                 dayofmonth = r2.Next(1, 29).ToString();
                                 needToCreateTask = true;
                             }
                             else
                             {
-                                dayofmonth = new_DayOfMonth;
+                                dayofmonth = old_DayOfMonth;
                             }
 
-                            old_DayOfMonth = dayofmonth;
+                            new_DayOfMonth = dayofmonth;
                         }
-                        old_DayOfWeek = string.Empty;
+                        new_DayOfWeek = string.Empty;
                     }
                     else
                     {
-                        if (string.Empty == old_DayOfWeek)
+                        if (string.Empty == new_DayOfWeek)
                         {
                             string dayofweek = string.Empty;
-                            if (string.Empty == new_DayOfWeek)
+                            if (string.Empty == old_DayOfWeek)
                             {
                                 string[] weekdays = { "Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday" };
                                 dayofweek = weekdays[r2.Next(1, 6)];
@@ -1643,17 +1643,17 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             }
                             else
                             {
-                                dayofweek = new_DayOfWeek;
+                                dayofweek = old_DayOfWeek;
                             }
-                            old_DayOfWeek = dayofweek;
+                            new_DayOfWeek = dayofweek;
                         }
-                        old_DayOfMonth = string.Empty;
+                        new_DayOfMonth = string.Empty;
                     }
 
-                    if (string.Empty == old_UTCTimeToCheck)
+                    if (string.Empty == new_UTCTimeToCheck)
                     {
                         string utctime = string.Empty;
-                        if (string.Empty == new_UTCTimeToCheck)
+                        if (string.Empty == old_UTCTimeToCheck)
                         {
                             int h = r2.Next(0, 24);
                             int m = r2.Next(0, 60);
@@ -1663,62 +1663,62 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                         }
                         else
                         {
-                            utctime = new_UTCTimeToCheck;
+                            utctime = old_UTCTimeToCheck;
                         }
 
-                        old_UTCTimeToCheck = utctime;
+                        new_UTCTimeToCheck = utctime;
                     }
 
-                    if (string.Empty == old_SchedulerAbility)
+                    if (string.Empty == new_SchedulerAbility)
                     {
                         string schedulerAbility = string.Empty;
-                        if (string.Empty == new_SchedulerAbility)
+                        if (string.Empty == old_SchedulerAbility)
                         {
                             schedulerAbility = ScheduleSwitch.ON.ToString();
                         }
                         else
                         {
-                            schedulerAbility = new_SchedulerAbility;
+                            schedulerAbility = old_SchedulerAbility;
                         }
 
-                        old_SchedulerAbility = schedulerAbility;
+                        new_SchedulerAbility = schedulerAbility;
                     }
 
-                    if (string.Empty == old_RecommendedAutoUpdate)
+                    if (string.Empty == new_RecommendedAutoUpdate)
                     {
-                        if (string.Empty == new_RecommendedAutoUpdate)
+                        if (string.Empty == old_RecommendedAutoUpdate)
                         {
-                            if (ScheduleSwitch.ON.ToString() == old_SchedulerAbility)
+                            if (ScheduleSwitch.ON.ToString() == new_SchedulerAbility)
                             {
-                                old_RecommendedAutoUpdate = RecommendedSwitch.ON.ToString();
+                                new_RecommendedAutoUpdate = RecommendedSwitch.ON.ToString();
                             }
                             else
                             {
-                                old_RecommendedAutoUpdate = RecommendedSwitch.OFF.ToString();
+                                new_RecommendedAutoUpdate = RecommendedSwitch.OFF.ToString();
                             }
 
                             needToCreateTask = true;
                         }
                         else
                         {
-                            old_RecommendedAutoUpdate = new_RecommendedAutoUpdate;
+                            new_RecommendedAutoUpdate = old_RecommendedAutoUpdate;
                         }
                     }
-                    if (string.Empty == old_Notify)
+                    if (string.Empty == new_Notify)
                     {
-                        if (string.Empty == new_Notify)
+                        if (string.Empty == old_Notify)
                         {
-                            old_Notify = ScheduleAction.DownloadAndInstallIfNoReboot.ToString();
+                            new_Notify = ScheduleAction.DownloadAndInstallIfNoReboot.ToString();
                         }
                         else
                         {
-                            old_Notify = new_Notify;
+                            new_Notify = old_Notify;
                         }
                     }
 
-                    logger.Info(string.Format("Combine ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}, SchedulerAbility {5}, RecommendedAutoUpdates {6}, Notify {7}", old_Frequency, old_PackageType, old_DayOfWeek, old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify));
+                    logger.Info(string.Format("Combine ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}, SchedulerAbility {5}, RecommendedAutoUpdates {6}, Notify {7}", new_Frequency, new_PackageType, new_DayOfWeek, new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify));
 
-                    string[] utctimearray = old_UTCTimeToCheck.Trim().Split(':');
+                    string[] utctimearray = new_UTCTimeToCheck.Trim().Split(':');
                     if (3 == utctimearray.Length)
                     {
                         int h = Int32.Parse(utctimearray[0]);
@@ -1729,13 +1729,13 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                         {
                             DateTime dt = new DateTime(2000, 1, 1, h, m, s);
 
-                            ConfigScheduledTask.ConfigScheduledTask.Execute(new[] { "CREATEWEEK", dt.ToString("s"), old_DayOfWeek });
+                            ConfigScheduledTask.ConfigScheduledTask.Execute(new[] { "CREATEWEEK", dt.ToString("s"), new_DayOfWeek });
                         }
 
-                        if ((new_SchedulerAbility != old_SchedulerAbility) || (new_RecommendedAutoUpdate != old_RecommendedAutoUpdate))
+                        if ((old_SchedulerAbility != new_SchedulerAbility) || (old_RecommendedAutoUpdate != new_RecommendedAutoUpdate))
                         {
                             needToUpdateFile = true;
-                            if (string.Compare(old_SchedulerAbility, ScheduleSwitch.OFF.ToString(), true) == 0)
+                            if (string.Compare(new_SchedulerAbility, ScheduleSwitch.OFF.ToString(), true) == 0)
                             {
                                 ConfigScheduledTask.ConfigScheduledTask.Execute(new[] { "DISABLE" });
                             }
@@ -1746,7 +1746,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                             ChangeScheduleEventTaskParams changeScheduleEventTaskParams = new ChangeScheduleEventTaskParams();
 
-                            if (old_SchedulerAbility.Equals(ScheduleSwitch.ON.ToString()))
+                            if (new_SchedulerAbility.Equals(ScheduleSwitch.ON.ToString()))
                             {
                                 changeScheduleEventTaskParams.CriticalAutoUpdates = MetricEventFactory.Constants.CriticalAutoUpdates.On.ToString();
                             }
@@ -1755,7 +1755,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                                 changeScheduleEventTaskParams.CriticalAutoUpdates = MetricEventFactory.Constants.CriticalAutoUpdates.Off.ToString();
                             }
 
-                            if (old_RecommendedAutoUpdate.Equals(RecommendedSwitch.ON.ToString()))
+                            if (new_RecommendedAutoUpdate.Equals(RecommendedSwitch.ON.ToString()))
                             {
                                 changeScheduleEventTaskParams.RecommendedAutoUpdates = MetricEventFactory.Constants.RecommendedAutoUpdates.Recommended.ToString();
                             }
@@ -1784,7 +1784,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                 if (((forADPolicy) && (!needToUpdateFile)) == false)
                 {
-                    response.ScheduleleItem = ScheduleItemInfoOfRespone(old_Frequency, old_PackageType, old_DayOfWeek, old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify);
+                    response.ScheduleleItem = ScheduleItemInfoOfResponse(new_Frequency, new_PackageType, new_DayOfWeek, new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify);
 
                     XDocument document = XDocument.Parse(Serializer.Serialize(new SetScheduleRequest { ScheduleleItem = response.ScheduleleItem }));
                     document.Save(_UpdateScheduleXmlPath);
@@ -1792,7 +1792,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             }
             else
             {
-                response.ScheduleleItem = ScheduleItemInfoOfRespone(new_Frequency, new_PackageType, new_DayOfWeek, new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify);
+                response.ScheduleleItem = ScheduleItemInfoOfResponse(old_Frequency, old_PackageType, old_DayOfWeek, old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify);
             }
 
 
@@ -1847,7 +1847,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
         /// </summary>
         /// <param name="updatesList">updates to shuffle</param>
         /// <returns>updatesList</returns>
-        private Update[] updatesUpset(Update[] updatesList)
+        private Update[] ShuffleUpdates(Update[] updatesList)
         {
             Random rd = new Random();
 
@@ -1865,7 +1865,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             }
             catch (Exception ex)
             {
-                logger.Info(string.Format("Exception while handling updatesUpset(),will return old_UpDateList  .\r\n exception info:{0}", ex.ToString()));
+                logger.Info(string.Format("Exception while handling ShuffleUpdates(),will return old_UpDateList  .\r\n exception info:{0}", ex.ToString()));
                 return updatesList;
             }
 
@@ -1882,7 +1882,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             {
                 if ((updatesList != null) && (updatesList.Length != 0))
                 {
-                    updatesList = updatesUpset(updatesList);
+                    updatesList = ShuffleUpdates(updatesList);
 
                     foreach (Tvsu.Beans.Update temp in updatesList)
                     {
@@ -2008,7 +2008,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             return retval;
         }
 
-        private bool mydelegate(string responseXml)
+        private bool DiscardIntermediateResponse(string responseXml)
         {
             return (true);
         }
@@ -2040,7 +2040,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                 MetricEventFactory.LaunchMode = MetricEventFactory.Constants.Trigger.Auto.ToString();
                 await CheckUpdateTasklist();
-                await ExcuteSchedulerUpdate();
+                await ExecuteSchedulerUpdate();
             }
             catch (Exception ex)
             {
@@ -2054,7 +2054,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             UnloadPlugin();
         }
 
-        public async Task ExcuteSchedulerUpdate()
+        public async Task ExecuteSchedulerUpdate()
         {
             try
             {
@@ -2099,7 +2099,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                         EnvironmentManager.IsFirstTimeScheduler = false;
 
-                        UpdateInformationResponse updateInformationRes = await SystemUpdate_GetAvailableUpdates(updateInformationReq, new Func<string, bool>(mydelegate));
+                        UpdateInformationResponse updateInformationRes = await SystemUpdate_GetAvailableUpdates(updateInformationReq, new Func<string, bool>(DiscardIntermediateResponse));
 
                         bool hasupdate = false;
                         if (((updateInformationRes.UpdateInfo != null) && (updateInformationRes.UpdateInfo.Length != 0)))
@@ -2481,9 +2481,9 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                     DownloadAndInstallRequest downloadandinstallReq = new DownloadAndInstallRequest();
                     downloadandinstallReq.UpdateItem = itemlist.ToArray(typeof(Item)) as Item[];
 
-                    DownloadAndInstallResponse response = await SystemUpdate_DownloadAndInstallUpdates(downloadandinstallReq, new Func<string, bool>(mydelegate));
+                    DownloadAndInstallResponse response = await SystemUpdate_DownloadAndInstallUpdates(downloadandinstallReq, new Func<string, bool>(DiscardIntermediateResponse));
 
-                    bool uninstallstepNotify = false;
+                    bool needDelayedRestart = false;
 
                     if ((response.UpdateResultItem != null) && (response.UpdateResultItem.Length != 0))
                     {
@@ -2497,14 +2497,14 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             if (AvailableupdateList[result.PackageID].Package.Reboot.Type == RebootType.RebootDelayed
                                 && result.actionResult == DownloadInstallResult.Success.ToString())
                             {
-                                uninstallstepNotify = true;
+                                needDelayedRestart = true;
                                 break;
                             }
                         }
 
                     }
 
-                    if (uninstallstepNotify)
+                    if (needDelayedRestart)
                     {
                         _isDelayedRestartRunning = true;
                         Task.Factory.StartNew(new Action(DelayedRestart));
@@ -2717,7 +2717,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 }
                 else if (UpdateTaskStage.scheduler.ToString() == stage)
                 {
-                    await ExcuteSchedulerUpdate();
+                    await ExecuteSchedulerUpdate();
                 }
                 else if (UpdateTaskStage.PluginDataBaseFilished.ToString() == stage)
                 {
@@ -2878,7 +2878,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             PluginDataBase.Instance.GetPluginDataBase(ref AvailableupdateList, ref AvailableupdateListBackup);
                             int itemindex = 0;
 
-                            ArrayList ItemListarrary = new ArrayList();
+                            ArrayList ItemListArray = new ArrayList();
                             foreach (UpdateStatusItem temp in updatestatuslist)
                             {
                                 if (AvailableupdateList.ContainsKey(temp.PackageID))
@@ -2902,12 +2902,12 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                                         item.PackageRebootType = upd.Package.Reboot.Type.ToString();
                                     }
 
-                                    ItemListarrary.Add(item);
+                                    ItemListArray.Add(item);
                                     itemindex++;
                                 }
                             }
 
-                            systemupdateprogress.itemlist = ItemListarrary.ToArray(typeof(PackageItem)) as PackageItem[];
+                            systemupdateprogress.itemlist = ItemListArray.ToArray(typeof(PackageItem)) as PackageItem[];
                         }
                     }
 
@@ -2939,24 +2939,24 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                         Language = "en"
                     };
 
-                    UpdateInformationResponse availableres = await SystemUpdate_GetAvailableUpdates(ParameterRequest, new Func<string, bool>(mydelegate));
+                    UpdateInformationResponse availableres = await SystemUpdate_GetAvailableUpdates(ParameterRequest, new Func<string, bool>(DiscardIntermediateResponse));
 
                     if (availableres.UpdateInfo != null && availableres.UpdateInfo.Length != 0)
                     {
                         foreach (string id in arrayPendingList)
                         {
-                            bool menchfound = false;
+                            bool matchFound = false;
 
                             foreach (UpdateInformation info in availableres.UpdateInfo)
                             {
                                 if (id == info.PackageID)
                                 {
-                                    menchfound = true;
+                                    matchFound = true;
                                     break;
                                 }
                             }
 
-                            if (!menchfound)
+                            if (!matchFound)
                             {
                                 initupdatetasklist.ChangeUpdateTaskStatus(id, UpdateTaskStatus.Abandon, isCleanInstallerPath: false);
                             }
@@ -3033,13 +3033,13 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 }
                 else
                 {
-                    bool istaskscheduleround = false;
+                    bool isScheduleFileFound = false;
                     if (File.Exists(_UpdateScheduleXmlPath))
                     {
                         logger.Info(string.Format("ScheduleFile is exist , ScheduleTask isn't exist ,Use ScheduleFile" +
                             " create ScheduleTask"));
                         File.Delete(_UpdateScheduleXmlPath);
-                        istaskscheduleround = true;
+                        isScheduleFileFound = true;
                     }
                     else
                     {
@@ -3089,14 +3089,14 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                     string dateTime1 = rh.ToString("00") + ":" + rm.ToString("00") + ":" + rs.ToString("00");
 
                     SetScheduleRequest setupdatescheduleReq = new SetScheduleRequest();
-                    setupdatescheduleReq.ScheduleleItem = ScheduleItemInfoOfRespone(ScheduleFrequency.Weekly.ToString(),
+                    setupdatescheduleReq.ScheduleleItem = ScheduleItemInfoOfResponse(ScheduleFrequency.Weekly.ToString(),
                         SchedulePackageType.Critical.ToString(), day.ToString(), string.Empty, dateTime1,
                         ScheduleSwitch.ON.ToString(), RecommendedSwitch.ON.ToString(), ScheduleAction.DownloadAndInstallIfNoReboot.ToString());
 
                     XDocument document = XDocument.Parse(Serializer.Serialize(setupdatescheduleReq));
                     document.Save(_UpdateScheduleXmlPath);
 
-                    if (!istaskscheduleround)
+                    if (!isScheduleFileFound)
                     {
                         ConfigScheduledTask.ConfigScheduledTask.Execute(new[] { "CREATEONCE" });
                     }
@@ -3117,13 +3117,6 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
         public void UpdateScheduleXml(string DayOfWeekSch, string DayOfMonthSch,
             string UTCTimeToCheckSch, string SchedulerAbilitySch)
         {
-            string old_Frequency = string.Empty;
-            string old_PackageType = string.Empty;
-            string old_DayOfWeek = string.Empty;
-            string old_DayOfMonth = string.Empty;
-            string old_UTCTimeToCheck = string.Empty;
-            string old_SchedulerAbility = string.Empty;
-
             string new_Frequency = string.Empty;
             string new_PackageType = string.Empty;
             string new_DayOfWeek = string.Empty;
@@ -3131,11 +3124,18 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
             string new_UTCTimeToCheck = string.Empty;
             string new_SchedulerAbility = string.Empty;
 
-            string new_RecommendedAutoUpdate = string.Empty;
-            string new_Notify = string.Empty;
+            string old_Frequency = string.Empty;
+            string old_PackageType = string.Empty;
+            string old_DayOfWeek = string.Empty;
+            string old_DayOfMonth = string.Empty;
+            string old_UTCTimeToCheck = string.Empty;
+            string old_SchedulerAbility = string.Empty;
 
             string old_RecommendedAutoUpdate = string.Empty;
             string old_Notify = string.Empty;
+
+            string new_RecommendedAutoUpdate = string.Empty;
+            string new_Notify = string.Empty;
 
             try
             {
@@ -3162,13 +3162,13 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                         {
                             SetScheduleRequest scheduleSaveRequest = Serializer.Deserialize<SetScheduleRequest>(XDocument.Load(reader).ToString());
 
-                            ScheduleInfoParser(scheduleSaveRequest.ScheduleleItem, ref new_Frequency, ref new_PackageType, ref new_DayOfWeek, ref new_DayOfMonth, ref new_UTCTimeToCheck, ref new_SchedulerAbility, ref new_RecommendedAutoUpdate, ref new_Notify);
+                            ScheduleInfoParser(scheduleSaveRequest.ScheduleleItem, ref old_Frequency, ref old_PackageType, ref old_DayOfWeek, ref old_DayOfMonth, ref old_UTCTimeToCheck, ref old_SchedulerAbility, ref old_RecommendedAutoUpdate, ref old_Notify);
 
-                            if ((ScheduleFrequency.Weekly.ToString() == new_Frequency) &&
-                                (string.Empty != new_PackageType) && (DayOfWeekSch == new_DayOfWeek) &&
-                                (string.Empty == new_DayOfMonth) && (UTCTimeToCheckSch == new_UTCTimeToCheck) &&
-                                (SchedulerAbilitySch == new_SchedulerAbility) && (string.Empty != new_RecommendedAutoUpdate) &&
-                                (string.Empty != new_Notify))
+                            if ((ScheduleFrequency.Weekly.ToString() == old_Frequency) &&
+                                (string.Empty != old_PackageType) && (DayOfWeekSch == old_DayOfWeek) &&
+                                (string.Empty == old_DayOfMonth) && (UTCTimeToCheckSch == old_UTCTimeToCheck) &&
+                                (SchedulerAbilitySch == old_SchedulerAbility) && (string.Empty != old_RecommendedAutoUpdate) &&
+                                (string.Empty != old_Notify))
                             {
                                 logger.Info(string.Format("Settings in UpdateSchedule.xml is same with task, not need to update"));
                                 return;
@@ -3178,59 +3178,59 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 }
 
                 logger.Info(string.Format("UpdateSchedule.xml ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}, SchedulerAbility" +
-                                " {5}, RecommendedAutoUpdates {6}, Notify {7}", new_Frequency, new_PackageType, new_DayOfWeek, new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify));
+                                " {5}, RecommendedAutoUpdates {6}, Notify {7}", old_Frequency, old_PackageType, old_DayOfWeek, old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify));
 
-                old_Frequency = ScheduleFrequency.Weekly.ToString();
-                if (string.Empty == new_PackageType)
+                new_Frequency = ScheduleFrequency.Weekly.ToString();
+                if (string.Empty == old_PackageType)
                 {
-                    old_PackageType = SchedulePackageType.Critical.ToString();
+                    new_PackageType = SchedulePackageType.Critical.ToString();
                 }
                 else
                 {
-                    old_PackageType = new_PackageType;
+                    new_PackageType = old_PackageType;
                 }
-                if (old_Frequency.Equals(ScheduleFrequency.Monthly.ToString()))
+                if (new_Frequency.Equals(ScheduleFrequency.Monthly.ToString()))
                 {
-                    old_DayOfMonth = DayOfMonthSch;
-                    old_DayOfWeek = string.Empty;
+                    new_DayOfMonth = DayOfMonthSch;
+                    new_DayOfWeek = string.Empty;
                 }
                 else
                 {
-                    old_DayOfWeek = DayOfWeekSch;
-                    old_DayOfMonth = string.Empty;
+                    new_DayOfWeek = DayOfWeekSch;
+                    new_DayOfMonth = string.Empty;
                 }
-                old_UTCTimeToCheck = UTCTimeToCheckSch;
-                old_SchedulerAbility = SchedulerAbilitySch;
+                new_UTCTimeToCheck = UTCTimeToCheckSch;
+                new_SchedulerAbility = SchedulerAbilitySch;
 
-                if (string.Empty == new_RecommendedAutoUpdate)
+                if (string.Empty == old_RecommendedAutoUpdate)
                 {
                     if (ScheduleSwitch.ON.ToString() == SchedulerAbilitySch)
                     {
-                        old_RecommendedAutoUpdate = RecommendedSwitch.ON.ToString();
+                        new_RecommendedAutoUpdate = RecommendedSwitch.ON.ToString();
                     }
                     else
                     {
-                        old_RecommendedAutoUpdate = RecommendedSwitch.OFF.ToString();
+                        new_RecommendedAutoUpdate = RecommendedSwitch.OFF.ToString();
                     }
                 }
                 else
                 {
-                    old_RecommendedAutoUpdate = new_RecommendedAutoUpdate;
+                    new_RecommendedAutoUpdate = old_RecommendedAutoUpdate;
                 }
-                if (string.Empty == new_Notify)
+                if (string.Empty == old_Notify)
                 {
-                    old_Notify = ScheduleAction.DownloadAndInstallIfNoReboot.ToString();
+                    new_Notify = ScheduleAction.DownloadAndInstallIfNoReboot.ToString();
                 }
                 else
                 {
-                    old_Notify = new_Notify;
+                    new_Notify = old_Notify;
                 }
                 logger.Info(string.Format("Combine ScheduleInfo info: Frequency {0}, PackageType {1}, DayOfWeek {2}, DayOfMonth {3}, UTCTimeToCheck {4}," +
-                        " SchedulerAbility {5}, RecommendedAutoUpdates {6}, Notify {7}", old_Frequency, old_PackageType, old_DayOfWeek, old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify));
+                        " SchedulerAbility {5}, RecommendedAutoUpdates {6}, Notify {7}", new_Frequency, new_PackageType, new_DayOfWeek, new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify));
 
-                ScheduleItem[] ScheduleleItemList = ScheduleItemInfoOfRespone(old_Frequency, old_PackageType, old_DayOfWeek,
-                        old_DayOfMonth, old_UTCTimeToCheck, old_SchedulerAbility, old_RecommendedAutoUpdate, old_Notify);
-                XDocument document = XDocument.Parse(Serializer.Serialize(new SetScheduleRequest { ScheduleleItem = ScheduleleItemList }));
+                ScheduleItem[] ScheduleItemList = ScheduleItemInfoOfResponse(new_Frequency, new_PackageType, new_DayOfWeek,
+                        new_DayOfMonth, new_UTCTimeToCheck, new_SchedulerAbility, new_RecommendedAutoUpdate, new_Notify);
+                XDocument document = XDocument.Parse(Serializer.Serialize(new SetScheduleRequest { ScheduleleItem = ScheduleItemList }));
                 document.Save(_UpdateScheduleXmlPath);
 
             }

@@ -26,7 +26,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             var agent = new NetworkAgent();
             if (downloadTask.ProgressChanged == null)
             {
-                downloadTask.ProgressChanged += ReportProgressAsync;
+                downloadTask.ProgressChanged += ReportProgress;
             }
 
             agent.NetworkChanged += downloadTask.Agent_NetworkChanged;
@@ -54,7 +54,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                     downloadTask.ProgressProvider.Remove(progress);
                     if (downloadTask.ProgressChanged != null && downloadTask.SignalEvents.Count == 0)
                     {
-                        downloadTask.ProgressChanged -= ReportProgressAsync;
+                        downloadTask.ProgressChanged -= ReportProgress;
                     }
                 }
 
@@ -67,7 +67,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                 string.Format("The download result of {0} was {1}.", Path.GetFileName(fileName), isCompleted));
             return isCompleted;
         }
-        private static void ReportProgressAsync(DownloadTask task, double value)
+        private static void ReportProgress(DownloadTask task, double value)
         {
             lock (task.ThisLock)
             {

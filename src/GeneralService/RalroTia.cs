@@ -349,7 +349,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
 
                 if (bNeedSave)
                 {
-                    XmlSerializer selializer = new XmlSerializer(typeof(List<AppInformation>));
+                    XmlSerializer serializer = new XmlSerializer(typeof(List<AppInformation>));
 
                     if (File.Exists(applicationLaunchPathXml))
                     {
@@ -358,7 +358,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
 
                     using (XmlTextWriter xmlTextWriter = new XmlTextWriter(applicationLaunchPathXml, Encoding.UTF8))
                     {
-                        selializer.Serialize(xmlTextWriter, list);
+                        serializer.Serialize(xmlTextWriter, list);
                     }
                 }
             }
@@ -777,11 +777,11 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         #region Unpublished Methods
         private string GetProgressInformation(string appID,
             ProgressStatus status,
-            double pertentage, bool isComplete)
+            double percentage, bool isComplete)
         {
             var responseData = new DownloadAndInstallAppComponentResponse
             {
-                Progress = pertentage > 100 ? 100 : pertentage,
+                Progress = percentage > 100 ? 100 : percentage,
                 AppID = appID,
                 CurrentStatus = status
             };
@@ -790,7 +790,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             {
                 KeepAliveMinutes = 30,
                 IsComplete = false,
-                PercentageComplete = isComplete ? 100 : Convert.ToInt32(pertentage),
+                PercentageComplete = isComplete ? 100 : Convert.ToInt32(percentage),
                 ContractResponse = new ContractResponse
                 {
                     ContractVersion = ContractConstants.Get.ContractVersion,
@@ -977,7 +977,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         {
             bool isFileDownloaded = false;
             GenericDownloadAndInstallStatus appState = GetApplicationDownloadOrInstallState(info.AppID);
-            string url = GetApplcationDownloadUrl(info, request, cancellationToken, ref response);
+            string url = GetApplicationDownloadUrl(info, request, cancellationToken, ref response);
      
             ReportProgress(request, ProgressStatus.GETTING_APP, 0, intermediateResponseFunction);
 
@@ -1342,7 +1342,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             return false;
         }
 
-        private string GetApplcationDownloadUrl(AppInformation info, DownloadAndInstallAppComponentRequest request, CancellationToken token, ref DownloadAndInstallAppComponentResponse response)
+        private string GetApplicationDownloadUrl(AppInformation info, DownloadAndInstallAppComponentRequest request, CancellationToken token, ref DownloadAndInstallAppComponentResponse response)
         {
             string urlString = string.Empty;
 
