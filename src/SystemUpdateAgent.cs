@@ -522,7 +522,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                     response.CriticalUpdateNumber = countOfCriticalUpdatesPickList.ToString();
 
-                    response.UpdateInfo = criticalUpdateInfoList.ToArray(); ;
+                    response.UpdateInfo = criticalUpdateInfoList.ToArray();
                 }
                 else
                 {
@@ -573,8 +573,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                                 if ((null == upd) && AllCoreqsAreCritical)
                                 {
                                     countOfCriticalUpdatesPickList++;
-                                    UpdateInformation updInfo = new UpdateInformation();
-                                    updInfo = setCriticalUpdateInfo(updt);
+                                    UpdateInformation updInfo = setCriticalUpdateInfo(updt);
                                     criticalUpdateInfoList.Add(updInfo);
                                 }
                             }
@@ -587,7 +586,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                     response.CriticalUpdateNumber = countOfCriticalUpdatesPickList.ToString();
 
-                    response.UpdateInfo = criticalUpdateInfoList.ToArray(); ;
+                    response.UpdateInfo = criticalUpdateInfoList.ToArray();
                 }
             }
 
@@ -950,8 +949,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
         internal IgnoredUpdateResponse SetIgnoredUpdates(SetIgnoredUpdateRequest request)
         {
-            IgnoredUpdateResponse response = new IgnoredUpdateResponse();
-            response = GetIgnoredUpdates();
+            IgnoredUpdateResponse response = GetIgnoredUpdates();
             foreach (IgnoredUpdate update in request.IgnoredUpdates)
             {
                 if ((!(response.IgnoredUpdates.Any(x => x.PackageName == update.PackageName))) && (update.IsIgnored == "true"))
@@ -1000,10 +998,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
         private string GetCurrentUserLanguage()
         {
-            Tvt.Mapping.MappingParser parser = null;
-            {
-                parser = new Tvt.Mapping.MappingParser(EnvironmentManager.MappingInterfacePath);
-            }
+            Tvt.Mapping.MappingParser parser = new Tvt.Mapping.MappingParser(EnvironmentManager.MappingInterfacePath);
             string language = "en";
             IContainer container = new SystemContextRegistrySystem().LoadContainer(@"HKEY_CURRENT_USER\Control Panel\International");
             if (container != null)
@@ -1459,7 +1454,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
         private ScheduleItem[] ScheduleItemInfoOfResponse(string Frequency, string PackageType, string DayOfWeek, string DayOfMonth, string UTCTimeToCheck, string SchedulerAbility, string RecommendedAutoUpdates, string Notify)
         {
-            var response = (ScheduleItem[])null;
+            ScheduleItem[] response = null;
 
             try
             {
@@ -2010,7 +2005,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
         private bool DiscardIntermediateResponse(string responseXml)
         {
-            return (true);
+            return true;
         }
 
         public async Task OnRegistryChangeEvent()
@@ -2061,10 +2056,9 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 if (File.Exists(_UpdateScheduleXmlPath))
                 {
                     XElement xelement = XElement.Load(_UpdateScheduleXmlPath);
-                    string schedulerAbility;
+                    string schedulerAbility = ScheduleSwitch.ON.ToString();
                     string packagetype = SchedulePackageType.Critical.ToString();
                     string action = ScheduleAction.DownloadAndInstallIfNoReboot.ToString();
-                    schedulerAbility = ScheduleSwitch.ON.ToString();
                     string RecommendedAutoUpdates = RecommendedSwitch.ON.ToString();
                     foreach (ScheduleItem scheduleItem in (Serializer.Deserialize<SetScheduleRequest>(xelement.ToString()).ScheduleleItem))
                     {
@@ -2089,7 +2083,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
 
 
-                    if (schedulerAbility.ToString().ToUpper() != ScheduleSwitch.OFF.ToString())
+                    if (schedulerAbility.ToUpper() != ScheduleSwitch.OFF.ToString())
                     {
                         logger.Info("Scheduler start to get available updates");
 
@@ -2114,7 +2108,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                                 }
                                 else if (!(initupdatetasklist.IsFirstTimeScheduler()))
                                 {
-                                    if ((RecommendedAutoUpdates.ToString().ToUpper() == RecommendedSwitch.ON.ToString()) &&
+                                    if ((RecommendedAutoUpdates.ToUpper() == RecommendedSwitch.ON.ToString()) &&
                                         (item.PackageType != null) &&
                                         (item.PackageType == PackageType.Recommended.ToString()) &&
                                         (item.PackageSeverity == SeverityType.Recommended.ToString()))
@@ -2445,7 +2439,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 DllImportWrapper.StartImpersonateLoggedOnUserFunc();
             }
             int val = MessageBox(IntPtr.Zero, detail,
-                currentApp, (int)(MB_YESNO | MB_ICONWARNING | MB_DEFAULT_DESKTOP_ONLY));
+                currentApp, MB_YESNO | MB_ICONWARNING | MB_DEFAULT_DESKTOP_ONLY);
             if (null != DllImportWrapper.StopImpersonateLoggedOnUserFunc)
             {
                 DllImportWrapper.StopImpersonateLoggedOnUserFunc();
@@ -2471,9 +2465,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                         Item item = new Item();
                         item.PackageID = updateinfo;
 
-                        DownloadInstallAciton actiontemp = DownloadInstallAciton.DownloadAndInstall;
-
-                        item.action = actiontemp.ToString();
+                        item.action = DownloadInstallAciton.DownloadAndInstall.ToString();
 
                         itemlist.Add(item);
                     }
@@ -2527,7 +2519,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 _isDelayedRestartRunning = false;
             };
 
-            if (IsContinueToRebootSystem(5))
+            if (IsContinueToRebootSystem(Constants.REBOOT_TIMEOUT))
             {
                 ExitWindows.RestartSystem();
             }
@@ -2564,7 +2556,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 DllImportWrapper.StartImpersonateLoggedOnUserFunc();
             }
             int val = MessageBox(IntPtr.Zero, detail,
-                currentApp, (int)(MB_OKCANCEL | MB_ICONWARNING | MB_DEFAULT_DESKTOP_ONLY));
+                currentApp, MB_OKCANCEL | MB_ICONWARNING | MB_DEFAULT_DESKTOP_ONLY);
             if (null != DllImportWrapper.StopImpersonateLoggedOnUserFunc)
             {
                 DllImportWrapper.StopImpersonateLoggedOnUserFunc();
@@ -2602,7 +2594,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                 DllImportWrapper.StartImpersonateLoggedOnUserFunc();
             }
             var val = MessageBox(IntPtr.Zero, detail,
-                currentApp, (int)(MB_OKCANCEL | MB_ICONWARNING | MB_DEFAULT_DESKTOP_ONLY));
+                currentApp, MB_OKCANCEL | MB_ICONWARNING | MB_DEFAULT_DESKTOP_ONLY);
             if (null != DllImportWrapper.StopImpersonateLoggedOnUserFunc)
             {
                 DllImportWrapper.StopImpersonateLoggedOnUserFunc();
@@ -2925,7 +2917,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
         private async Task<string[]> GetRefreshedPendingUpdateList(string[] tempPendingList)
         {
-            string[] pendingList = tempPendingList as string[];
+            string[] pendingList = tempPendingList;
 
             try
             {
@@ -3338,10 +3330,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
                     UpateTaskListDataBase.Instance.CreateUpdateTaskListBeforeDownloadAndInstall(DownloadAndInstallList);
 
-                    Update[] UpdateResult = null;
-
-
-                    UpdateResult = await StartDownLoadAndInstall(DownloadOnlyList, InstallOnlyList, DownloadAndInstallList);
+                    Update[] UpdateResult = await StartDownLoadAndInstall(DownloadOnlyList, InstallOnlyList, DownloadAndInstallList);
 
                     if (UpdateResult != null)
                     {
@@ -3701,8 +3690,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
 
         private string GetCurrentVantageVersion()
         {
-            var packageVersionString = string.Empty;
-            packageVersionString = GetCurrentUWPVersion(UAP_FAMILYNAME);
+            var packageVersionString = GetCurrentUWPVersion(UAP_FAMILYNAME);
             if (string.IsNullOrEmpty(packageVersionString))
             {
                 packageVersionString = GetCurrentUWPVersion(UAP_FAMILYNAME_BETA);
@@ -4014,7 +4002,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
                             return systemupdatestatusResponse;
                         }
                     }
-                    _IsReportProgress = (requestXml.reportProgress.ToUpper() == "TRUE") ? true : false;
+                    _IsReportProgress = requestXml.reportProgress.ToUpper() == "TRUE";
 
 
                     NlsResources.Instance.PluginLanguage = GetCurrentUserLanguage();
@@ -4075,8 +4063,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
         public bool IsInternetConnected()
         {
             int Desc = 0;
-            bool connectfalg = InternetGetConnectedState(out Desc, 0);
-            return connectfalg;
+            return InternetGetConnectedState(out Desc, 0);
 
         }
 

@@ -88,7 +88,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
 
         public int GetHashCode(DownloadTask obj)
         {
-            return obj.Url.GetHashCode() ^ obj.FileName.GetHashCode(); ;
+            return obj.Url.GetHashCode() ^ obj.FileName.GetHashCode();
         }
     }
     public class DownloadTask
@@ -333,8 +333,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         {
                             token.ThrowIfCancellationRequested();
 
-                            var read = -1;//Zero is return when not data avaiable;
-                            read = await stream.ReadAsyncWithTimeout(buffer, 0, buffer.Length, token).WithCancellation(token);
+                            var read = await stream.ReadAsyncWithTimeout(buffer, 0, buffer.Length, token).WithCancellation(token);//Zero is return when not data avaiable;
                             if (read == 0)
                             {
                                 isMoreToRead = false;
@@ -347,9 +346,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                             }
                             else
                             {
-                                var data = new byte[read];
-                                buffer.ToList().CopyTo(0, data, 0, read);
-                                await fileStream.WriteAsync(data, 0, read, token);
+                                await fileStream.WriteAsync(buffer, 0, read, token);
                                 totalRead += read;
 
                                 if (canReportProgress && (Convert.ToInt32((totalRead * 100 / total)) - Convert.ToInt32(percentage)) >= 5)
@@ -408,8 +405,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         {
                             token.ThrowIfCancellationRequested();
 
-                            var read = -1;
-                            read = await stream.ReadAsyncWithTimeout(buffer, 0, buffer.Length, token).WithCancellation(token);
+                            var read = await stream.ReadAsyncWithTimeout(buffer, 0, buffer.Length, token).WithCancellation(token);
                             if (read == 0)
                             {
                                 isMoreToRead = false;
@@ -421,9 +417,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                             }
                             else
                             {
-                                var data = new byte[read];
-                                buffer.ToList().CopyTo(0, data, 0, read);
-                                await fileStream.WriteAsync(data, 0, read, token);
+                                await fileStream.WriteAsync(buffer, 0, read, token);
                                 totalRead += read;
 
                                 if (canReportProgress && (Convert.ToInt32((totalRead * 100 / total)) - Convert.ToInt32(percentage)) >= 5)

@@ -232,10 +232,8 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                 response.Comment = $"Error handling the {request.Action}";
             }
 
-            string responseString = string.Empty;
-
             //Serialize response
-            responseString = Serializer.Serialize<DownloadAndInstallAppComponentResponse>(response);
+            string responseString = Serializer.Serialize<DownloadAndInstallAppComponentResponse>(response);
             return new ContractResponse
             {
                 ContractVersion = ContractConstants.Get.ContractVersion,
@@ -567,8 +565,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
 
                 if (!ValidationTool.DetectInstall(info.DetectInstall))
                 {
-                    int rc = 0;
-                    rc = InstallApplication(info, cancellationToken, ref response);
+                    int rc = InstallApplication(info, cancellationToken, ref response);
                     if (rc != 0)
                     {
                         if (info.Install?.Result?.Exists(x => x.Value == rc && x.Type == ReturnCodeType.Success) == true)
@@ -1260,7 +1257,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
                         EntityHandling = EntityHandling.ExpandCharEntities
                     })
                     {
-                        appList = (ApplicationList)(deserializer.Deserialize(reader));
+                        appList = (ApplicationList)deserializer.Deserialize(reader);
                     }
                 }
             }
@@ -1516,11 +1513,10 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
             string filepath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "ImController", "SystemPluginData", "RalroTia", "GeneralDownload", info.AppID, info.InstallerName);
             Logger.Log(Logger.LogSeverity.Debug, $"appname: {filepath} {info.Install.CmdParameter.Content}");
 
-            int nExitCode = -1;//default
             bool bAlreadyRun = false;
             string strAppPath = string.Empty;
 
-            nExitCode = Tvsu.Util.ProcessLauncher.LaunchSystemProcessInUserSession(filepath, info.Install.CmdParameter.Content, null, visible,
+            int nExitCode = Tvsu.Util.ProcessLauncher.LaunchSystemProcessInUserSession(filepath, info.Install.CmdParameter.Content, null, visible,
                                                                           ref bAlreadyRun, ref strAppPath);
 
             return nExitCode;
@@ -1529,7 +1525,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin.GeneralService
         private bool IsMSIInstaller(string filename)
         {
             string extension = Path.GetExtension(filename);
-            return extension.ToLower() == ".msi" ? true : false;
+            return extension.ToLower() == ".msi";
         }
 
         #endregion
