@@ -768,7 +768,7 @@ namespace Evritra.Modern.Plugins.SystemUpdatePlugin
           {
               ExitWindows.RestartSystem();
           };
-          if (_systemUpdateAgent.IsContinueToRebootSystem(5))
+          if (_systemUpdateAgent.IsContinueToRebootSystem(Constants.REBOOT_TIMEOUT))
           {
               ExitWindows.RestartSystem();
           }
